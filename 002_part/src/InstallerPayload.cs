@@ -25,7 +25,7 @@ internal static class InstallerPayload {
     using(HttpResponseMessage response = await client.GetAsync(Url, HttpCompletionOption.ResponseHeadersRead, timeout.Token)) {
       // Redirects are refused outright, since auto-redirect is off and a redirect response would
       // otherwise be treated like any other non-success body.
-      if(response.StatusCode == System.Net.HttpStatusCode.Moved || response.StatusCode == System.Net.HttpStatusCode.Redirect || response.StatusCode == System.Net.HttpStatusCode.RedirectKeepVerb || response.StatusCode == System.Net.HttpStatusCode.RedirectMethod || response.StatusCode == System.Net.HttpStatusCode.TemporaryRedirect || (int)response.StatusCode == 308) return 20;
+      if(response.StatusCode == System.Net.HttpStatusCode.Moved || response.StatusCode == System.Net.HttpStatusCode.Redirect || response.StatusCode == System.Net.HttpStatusCode.RedirectMethod || response.StatusCode == System.Net.HttpStatusCode.TemporaryRedirect || response.StatusCode == System.Net.HttpStatusCode.PermanentRedirect) return 20;
       // The final URI, the media type and the declared length must all match before any bytes are
       // written; a missing Content-Length yields null, which never equals ExpectedBytes.
       if(response.RequestMessage.RequestUri.AbsoluteUri != Url || response.Content.Headers.ContentType == null || response.Content.Headers.ContentType.MediaType != "application/zip" || response.Content.Headers.ContentLength != ExpectedBytes) return 20;
